@@ -591,9 +591,7 @@ namespace Norberio.Devices.MCR42 {
 							base.OnLogMessage( s, LogLevel.WARNING);
 						}
 
-						// The cast applies before the multiply, so a fractional kHz value is
-						// truncated. For example, 470125.5 kHz becomes 470125000 Hz.
-						ifreq = (int)freq * 1000;
+						ifreq = (int)( freq * 1000);
 						for ( rx=0; rx<_config.RxNum; rx++) {
 							// The frequency must be a whole multiple of every fitted receiver's
 							// PLL step.
@@ -718,7 +716,7 @@ namespace Norberio.Devices.MCR42 {
 							} else if ( freq > maxFreq) {
 								validFreq = false;
 							} else {
-								double temp = freq * 1e6;
+								double temp = freq;
 								temp = Math.Round( temp, 0);
 								if ( temp % freqStep != 0) {
 									validFreq = false;
@@ -2044,10 +2042,9 @@ namespace Norberio.Devices.MCR42 {
 											break;
 										// READ_DEVICE_SERIAL
 										case 1:
-											// Only 10 serial characters are read back, while
-											// SendCmd_WriteDebugSerial sends 16.
-											char[] sa = new char[ 10];
-											for ( int i=0; i<10; i++)
+											// The 16 serial characters that SendCmd_WriteDebugSerial sends.
+											char[] sa = new char[ 16];
+											for ( int i=0; i<16; i++)
 												sa[ i] = (char)m.Payload[ 1+i];
 											_serial = new string( sa);
 											OnDataChanged( m);
