@@ -234,6 +234,9 @@ namespace Norberio.Devices.MCR42 {
 
 		private bool _chMemWriting;
 
+		/** A channel write is still sending: its sent count is not yet final */
+		private bool _chMemSending;
+
 		/**
 		  * Line input level selection
 		  */
@@ -417,23 +420,20 @@ namespace Norberio.Devices.MCR42 {
 				_chMem = null;
 			_chMem = new ChMem( WDevice._grCount, WDevice._chCount);
 
-			_nSentCmdCount = 0;
+			_nSentCmdCount = WDevice._grCount * ( 1 + CH_COUNT);
 			_nRecRespCount = 0;
-
-			for ( gr=0; gr<WDevice._grCount; gr++) {
-				SendCmd_ReadGrHeader(gr);
-				_nSentCmdCount++;
-
-				for ( ch=0; ch<CH_COUNT; ch++) {
-					SendCmd_ReadCh( gr, ch);
-					_nSentCmdCount++;
-				}
-			}
-
 			_chMemReading = true;
 			// Progress is measured in channels only; group header replies are not part of this
 			// total.
 			base.OnActivity( 0, WDevice._grCount * CH_COUNT, "Reading channels memory...");
+
+			for ( gr=0; gr<WDevice._grCount; gr++) {
+				SendCmd_ReadGrHeader(gr);
+
+				for ( ch=0; ch<CH_COUNT; ch++) {
+					SendCmd_ReadCh( gr, ch);
+				}
+			}
 		}
 
 		public void ReadChGroup( int gr) {
@@ -521,9 +521,9 @@ namespace Norberio.Devices.MCR42 {
 			base.OnActivity( 0, 1, "Reading wdf file...");
 
 			if ( _config.RxNum == 2) {
-				// With two receivers, the smaller of the two values is used for both limits, so
-				// the maximum is the lower of the two maxima.
-				minFreq = Math.Min( _rx[ 0].RxConfig.MinFreqMHz, _rx[ 1].RxConfig.MinFreqMHz);
+				// With two receivers, a channel must suit both: the higher of the two minima and
+				// the lower of the two maxima.
+				minFreq = Math.Max( _rx[ 0].RxConfig.MinFreqMHz, _rx[ 1].RxConfig.MinFreqMHz);
 				maxFreq = Math.Min( _rx[ 0].RxConfig.MaxFreqMHz, _rx[ 1].RxConfig.MaxFreqMHz);
 			} else {
 				minFreq = _rx[ 0].RxConfig.MinFreqMHz;
@@ -647,8 +647,9 @@ namespace Norberio.Devices.MCR42 {
 			base.OnActivity( 0, 1, "Writing channels memory...");
 
 			// The write state and counters are set before the first command is sent, so replies
-			// arriving during the loop are counted.
+			// arriving during the loop are counted; completion is checked once the loop is done.
 			_chMemWriting = true;
+			_chMemSending = true;
 			_nSentCmdCount = 0;
 			_nRecRespCount = 0;
 			
@@ -670,6 +671,8 @@ namespace Norberio.Devices.MCR42 {
 					}
 				}
 			}
+			_chMemSending = false;
+			CheckForActivityCompleted();
 		}
 
 		public void WriteChMem( ChMem chMem, bool checkValues) {
@@ -690,6 +693,7 @@ namespace Norberio.Devices.MCR42 {
 			base.OnActivity( 0, 1, "Writing channels memory...");
 
 			_chMemWriting = true;
+			_chMemSending = true;
 			_nSentCmdCount = 0;
 			_nRecRespCount = 0;
 			
@@ -734,6 +738,8 @@ namespace Norberio.Devices.MCR42 {
 					}
 				}
 			}
+			_chMemSending = false;
+			CheckForActivityCompleted();
 		}	// end WriteChMem()
 	
 		#endregion Channel dialog
@@ -750,7 +756,7 @@ namespace Norberio.Devices.MCR42 {
 			base.OnActivity( 0, 1, "Reading wdf file...");
 
 			if ( _config.RxNum == 2) {
-				minFreq = Math.Min( _rx[ 0].RxConfig.MinFreqMHz, _rx[ 1].RxConfig.MinFreqMHz);
+				minFreq = Math.Max( _rx[ 0].RxConfig.MinFreqMHz, _rx[ 1].RxConfig.MinFreqMHz);
 				maxFreq = Math.Min( _rx[ 0].RxConfig.MaxFreqMHz, _rx[ 1].RxConfig.MaxFreqMHz);
 			} else {
 				minFreq = _rx[ 0].RxConfig.MinFreqMHz;
@@ -1705,11 +1711,7 @@ namespace Norberio.Devices.MCR42 {
 					SendCmd_ReadCopyAreaHeader( MemIdx.ExtMb);
 
                     SendCmd_ReadDiversityCtrl(RxAd.Rx1);
-					// _config is read here before the GET_CONFIG reply has arrived, so on a first
-					// browse RxNum may still be 0.
-					if ( _config.RxNum == 2) {
-                        SendCmd_ReadDiversityCtrl(RxAd.Rx2);
-					}
+					// RX2's diversity is read on the GET_CONFIG reply, once RxNum is known.
 				}
 			} else
 				OnBrowseCompleted();
@@ -1773,6 +1775,8 @@ namespace Norberio.Devices.MCR42 {
 										// reply ends the browse through OnBrowseCompleted.
 										for ( int i=0; i<_config.RxNum; i++)
 											BrowseReceiver( (RxAd)i);
+										if ( _openMode == OpenMode.Advance && _config.RxNum == 2)
+											SendCmd_ReadDiversityCtrl(RxAd.Rx2);
 										SendCmd_ReadRxPower();
 									}
 								}
@@ -2306,9 +2310,9 @@ namespace Norberio.Devices.MCR42 {
 
 
 		private void CheckForActivityCompleted() {
-			// Completion relies on exact equality between sent and received counts. A missing
-			// reply leaves _chMemWriting set.
-			if ( _nRecRespCount == _nSentCmdCount) {
+			// Completion relies on exact equality between sent and received counts, once every
+			// command is sent. A missing reply leaves _chMemWriting set.
+			if ( !_chMemSending && _nRecRespCount == _nSentCmdCount) {
 				_chMemWriting = false;
 				base.OnActivity( 1, 1, "Channels memory written.");
 				OnAllChMemWritten();

@@ -61,6 +61,22 @@ public class MCR42DeviceTests : IDisposable {
 		return string.Concat( Enumerable.Range( 0, MCR42Device.GR_COUNT).Select( gr => string.Format( "[GROUP{0:D2}]\n", gr) + body( gr)));
 	}
 
+	/** A link on which the unit answers each command before the driver sends the next one */
+	private class AnsweringLink : ITransmitterDevice {
+		public event WBMsgEventHandler RxByMe;
+		private MCR42StandIn _unit;
+
+		public AnsweringLink( MCR42StandIn unit) {
+			_unit = unit;
+			_unit.RxByMe += ( s, e) => RxByMe( this, e);
+		}
+
+		public void Send( WBMsg msg) {
+			_unit.Send( msg);
+			_unit.Pump();
+		}
+	}
+
 	/* Browsing */
 
 	[Fact]
@@ -123,6 +139,14 @@ public class MCR42DeviceTests : IDisposable {
 		Assert.Equal( "Plan 39", _dev.ChMem.Groups[ 39].Descr);
 		Assert.Equal( 501550000, _dev.ChMem.Groups[ 1].Channels[ 2].Freq);
 		Assert.False( _dev.ChMem.Groups[ 1].Channels[ 2].IsHidden);
+
+		// Replies that come while the reads are still being sent are counted too
+		MCR42Device answered = new MCR42Device( new AnsweringLink( new MCR42StandIn()));
+		int done = 0;
+		answered.AllChMemRead += ( s, e) => done++;
+		answered.ReadChMem();
+		Assert.Equal( 1, done);
+		Assert.Equal( 501550000, answered.ChMem.Groups[ 1].Channels[ 2].Freq);
 	}
 
 	[Fact]
@@ -149,6 +173,10 @@ public class MCR42DeviceTests : IDisposable {
 		Assert.Equal( 520000000, _dev.ChMem.Groups[ 2].Channels[ 5].Freq);
 		Assert.True( _dev.ChMem.Groups[ 2].Channels[ 5].IsHidden);
 		Assert.Equal( 503100000, _dev.ChMem.Groups[ 2].Channels[ 4].Freq);
+
+		// Replies that come while the writes are still being sent complete the write too
+		MCR42Device answered = new MCR42Device( new AnsweringLink( new MCR42StandIn()));
+		Assert.Equal( 1, Count( h => answered.AllChMemWritten += h, () => answered.WriteChMem( mem, false)));
 	}
 
 	[Fact]
@@ -214,6 +242,10 @@ public class MCR42DeviceTests : IDisposable {
 		Assert.Equal( before, _dev.ChMem.Groups.SelectMany( g => g.Channels).Select( c => c.Freq));
 		Assert.Equal( "EDITED", _dev.ChMem.Groups[ 1].Name);
 		Assert.Equal( "Plan 1", _dev.ChMem.Groups[ 1].Descr);
+
+		MCR42Device answered = new MCR42Device( new AnsweringLink( new MCR42StandIn()));
+		answered.BrowseDevice( "");
+		Assert.Equal( 1, Count( h => answered.AllChMemWritten += h, () => answered.WriteChMemFromWDF( _path)));
 	}
 
 	[Fact]
