@@ -271,9 +271,9 @@ namespace Norberio.Devices.MCR42 {
 						new DeviceMemory(  6400, 128,	MemType.Flash,	128,	true),		// CONFIG INFO
 						new DeviceMemory( 23552, 29696,	MemType.Flash,	512,	true),		// CH_MEM
 						new DeviceMemory( 65536, 220160,MemType.Flash,	512,	true),		// PRESET_mem
-						new DeviceMemory( 16777216, 16793600, MemType.ExtMb,	64,	false),		// External memory area 
-						new DeviceMemory( 33554432, 33554688, MemType.ExtMb,	8,	false),
-						new DeviceMemory( 50331648, 50331904, MemType.ExtMb,	8,	false),
+						new DeviceMemory( MB_EXT_MEM_VAD, 16793600, MemType.ExtMb,	64,	false),		// External memory area 
+						new DeviceMemory( RX1_EXT_MEM_VAD, 33554688, MemType.ExtMb,	8,	false),
+						new DeviceMemory( RX2_EXT_MEM_VAD, 50331904, MemType.ExtMb,	8,	false),
 																                                                                  },
 				64)	// progBlockSize
 		{
@@ -1897,7 +1897,7 @@ namespace Norberio.Devices.MCR42 {
 							case WBMsg.CMD.AVAILABLE_OPT:
 								switch ( m.Payload[ 0]) {
 									// AVAILABLE_OPT_options_e.AOPT_NR
-									case 0x00:
+									case (byte)WBMsg.AvailableOption.Nr:
 										// The NR option payload is one sub-command byte followed
 										// by a 32-byte mask, one bit per NR.
 										if ( m.PayloadSize == 1+0x20) {
@@ -1935,7 +1935,7 @@ namespace Norberio.Devices.MCR42 {
 										}
 										break;
 									// AVAILABLE_OPT_options_e.AOPT_NR_SELECTED
-									case 0x02:
+									case (byte)WBMsg.AvailableOption.NrSelected:
 										_rx[ rx].RespCmd_NrSelect( m);
 										OnDataChanged( m);
 										break;
@@ -2009,10 +2009,10 @@ namespace Norberio.Devices.MCR42 {
 							case WBMsg.CMD.PRESET:
 								switch ( m.Payload[ 0]) {
 									// Store
-									case 0x00:
+									case (byte)WBMsg.OpCode.Store:
 										break;
 									// Load
-									case 0x01:
+									case (byte)WBMsg.OpCode.Load:
 										/* Reload settings */
 										SendCmd_ReadDisplay();
 										SendCmd_ReadHpConfig();
@@ -2032,7 +2032,7 @@ namespace Norberio.Devices.MCR42 {
 										/** Receiver Debug Data */
 
                                         // READ_DEVICE_ID
-										case 0:
+										case (byte)WBMsg.DebugSubCommand.ModelId:
 											if ( _id != null)
 												_id = null;
 											char[] ca = new char[ 7];
@@ -2045,7 +2045,7 @@ namespace Norberio.Devices.MCR42 {
 											OnDataChanged( m);
 											break;
 										// READ_DEVICE_SERIAL
-										case 1:
+										case (byte)WBMsg.DebugSubCommand.Serial:
 											// The 16 serial characters that SendCmd_WriteDebugSerial sends.
 											char[] sa = new char[ 16];
 											for ( int i=0; i<16; i++)
@@ -2055,7 +2055,7 @@ namespace Norberio.Devices.MCR42 {
 											break;
 
 										// READ_PLL
-										case 3:
+										case (byte)RfMem.MemType.PLL:
 											Int16 minFreq    = BitConverter.ToInt16 ( m.Payload, 1);
 											Int16 maxFreq    = BitConverter.ToInt16 ( m.Payload, 3);
 											Int32 xTalFreq   = BitConverter.ToInt32 ( m.Payload, 5);
@@ -2068,7 +2068,7 @@ namespace Norberio.Devices.MCR42 {
 											break;
 
 										// READ_GAIN
-										case 13:
+										case (byte)RfMem.MemType.GAIN:
 											if ( m.PayloadSize == 3) {
 												_rx[ (int)m.Header.Source].RfMem.Gain = new Gain( m.Payload[ 1], m.Payload[ 2]);
 
@@ -2078,11 +2078,11 @@ namespace Norberio.Devices.MCR42 {
 											break;
 
 										// WRITE_GAIN_CONTROL
-										case 14:
+										case (byte)WBMsg.DebugSubCommand.CodecGainCtrl:
 											break;
 
 										// READ_RF_RSSI_DBUV
-										case 12:
+										case (byte)RfMem.MemType.RSSI_DBUV:
 											if ( m.PayloadSize == 3) {
 												int index = m.Payload[ 1];
 												sbyte dbUv = (sbyte)m.Payload[ 2];
@@ -2097,7 +2097,7 @@ namespace Norberio.Devices.MCR42 {
 											break;
 											
 										// READ_RF_RSSI_ADC
-										case 7:
+										case (byte)RfMem.MemType.RSSI_ADC:
 											if ( m.PayloadSize == 4) {
 												int index = m.Payload[ 1];
 												byte rxAdc = m.Payload[ 2];
@@ -2111,7 +2111,7 @@ namespace Norberio.Devices.MCR42 {
 											break;
 
 										// READ_RF_FILTER_FREQ
-										case 4:
+										case (byte)RfMem.MemType.RF_FILTER_FREQ:
 											if ( m.PayloadSize == 4) {
 												int index = m.Payload[ 1];
 												Int16 freq = BitConverter.ToInt16( m.Payload, 2);
@@ -2123,7 +2123,7 @@ namespace Norberio.Devices.MCR42 {
 											break;
 
 										// READ_RF_FILTER_DAC
-										case 5:
+										case (byte)RfMem.MemType.RF_FLTER_DAC:
 											if ( m.PayloadSize == 6) {
 												int index = m.Payload[ 1];
 												_rx[ (int)m.Header.Source].RfMem.Filter.RfDac[ index].DacRxA[ 0] = m.Payload[ 2];
@@ -2137,11 +2137,11 @@ namespace Norberio.Devices.MCR42 {
 											break;
 
 										// WRITE_RF_FILTER_DAC_CTRL
-										case 6:
+										case (byte)WBMsg.DebugSubCommand.RfMemFilterDacCtrl:
 											break;
 
 										// READ_RSSI_ADC
-										case 19:
+										case (byte)WBMsg.DebugSubCommand.RssiAdc:
 											if ( m.PayloadSize == 3) {
 												byte rssiA = m.Payload[ 1];
 												byte rssiB = m.Payload[ 2];
@@ -2156,25 +2156,25 @@ namespace Norberio.Devices.MCR42 {
 											break;
 
 										// SWITCH_PROTOCOL
-										case 20:
+										case (byte)WBMsg.DebugSubCommand.SwitchToDspDebugProtocol:
 											OnProtocolChanged();
 											break;
 
 										// CALIBRATE_RECEIVER_RSSI
-										case 8:
+										case (byte)WBMsg.DebugSubCommand.RssiRxCalibration:
 											OnRssiCalibrationCompleted();
 											break;
 
 										// READ_TIMER_TICK
-										case 21:
+										case (byte)WBMsg.DebugSubCommand.ReadTimer:
 											UInt32 mSec = BitConverter.ToUInt32( m.Payload, 1);
 											if ( TimerTick != null)
 												TimerTick( this, new TimerTickEventArgs( mSec));
 											break;
 
                                         // NrEnable
-										case 11:
-											if ( m.PayloadSize == 1+0x20) {
+										case (byte)WBMsg.DebugSubCommand.NrEnable:
+											if ( m.PayloadSize == 1+NR_EN_BIT_MASK_BYTE_SIZE) {
 												for ( int i=0; i<NR_EN_BIT_MASK_BYTE_SIZE; i++) {
 													_nrEnableBitMask[ i] = m.Payload[ 1+i];
 												}
@@ -2184,24 +2184,24 @@ namespace Norberio.Devices.MCR42 {
 											break;
 										
 										// MEM_HEADER_MSG
-										case 22:
+										case (byte)WBMsg.DebugSubCommand.MemHeaderMsg:
 											if ( m.PayloadSize == 10) {
 												bool fImplemented = false;
 												// Payload byte 1 echoes the MemIdx. Each copy area
 												// header takes 4 bytes, starting at offsets 2 and 6.
 												// IntMb (0) is not handled.
 												switch ( m.Payload[ 1]) {
-													case 1:		// External Microboards memory
+													case (byte)MemIdx.ExtMb:		// External Microboards memory
 														_ExtMemCopyArea1.SetFromPayload( m.Payload, 2);
 														_ExtMemCopyArea2.SetFromPayload( m.Payload, 6);
 														fImplemented = true;
 														break;
-													case 2:		// External RX1 memory
+													case (byte)MemIdx.ExtRx1:		// External RX1 memory
 														_rx[ 0].ExtMemCopy1Header.SetFromPayload( m.Payload, 2);
 														_rx[ 0].ExtMemCopy2Header.SetFromPayload( m.Payload, 6);
 														fImplemented = true;
 														break;
-													case 3:		// External RX2 memory
+													case (byte)MemIdx.ExtRx2:		// External RX2 memory
 														_rx[ 1].ExtMemCopy1Header.SetFromPayload( m.Payload, 2);
 														_rx[ 1].ExtMemCopy2Header.SetFromPayload( m.Payload, 6);
 														fImplemented = true;
@@ -2214,7 +2214,7 @@ namespace Norberio.Devices.MCR42 {
 											break;
 
 										// DIVERSITY
-										case 23:
+										case (byte)WBMsg.DebugSubCommand.Diversity:
 											if ( m.PayloadSize == 3) {
 												_autoDiversity = Convert.ToBoolean( m.Payload[ 1]);
 												_rx[ (int)m.Header.Source].SetDiversityFromPayload( m.Payload, 2);
