@@ -665,7 +665,7 @@ namespace Norberio.Devices.MCR42 {
 					if ( newChMem.Groups[ gr].Channels[ ch].IsRead) {
 
 						// Hz is converted to MHz here, because SendCmd_WriteCh expects MHz.
-						freq = (double)newChMem.Groups[ gr].Channels[ ch].Freq / 1000000.0;
+						freq = newChMem.Groups[ gr].Channels[ ch].Freq / 1000000.0;
 						SendCmd_WriteCh( gr, ch, newChMem.Groups[ gr].Channels[ ch].Flags, freq);
 						_nSentCmdCount++;
 					}
@@ -979,7 +979,7 @@ namespace Norberio.Devices.MCR42 {
 			/*
 			 * Byte 1 group state
 			 */
-			data[ 1] = (byte)0x03;
+			data[ 1] = 0x03;
 			/* Bit 0 cleared: group hidden */
 			if ( hidden)
 				data[ 1] &= 0xFE;
@@ -1809,8 +1809,8 @@ namespace Norberio.Devices.MCR42 {
 
 							case WBMsg.CMD.READ_CH:
 								if ( m.PayloadSize == 6) {
-									int gr = (int)m.Payload[ 0];
-									int ch = (int)m.Payload[ 1];
+									int gr = m.Payload[ 0];
+									int ch = m.Payload[ 1];
 									byte flags = m.Payload[ 2];
 									int freq = ChMem.GetFreqFromMsgPayload( m.Payload, 3, FREQ_BASE_UNIT_HZ);
 
@@ -1867,7 +1867,7 @@ namespace Norberio.Devices.MCR42 {
 								// The payload is a group byte, a state byte, 8 name bytes and up
 								// to 32 description bytes: between 10 and 42 bytes.
 								if ( m.PayloadSize >= ( 2 + 8) && m.PayloadSize <= ( 2 + 8 + 32)) {
-									int gr = (int)m.Payload[ 0];
+									int gr = m.Payload[ 0];
 									if ( gr >= 0 && gr < WDevice._grCount) {
 										_chMem.Groups[ gr].SetHeaderFromPayload( m.Payload);
 
@@ -1944,15 +1944,15 @@ namespace Norberio.Devices.MCR42 {
 							case WBMsg.CMD.REMOTE_SCAN:
 								// Here the source is used directly as the array index, with no
 								// mapping.
-								_rx[ (int)m.Header.Source].RespCmd_Scan( m);
+								_rx[ m.Header.Source].RespCmd_Scan( m);
 								OnDataChanged( m);
 								break;
 							case WBMsg.CMD.SQUELCH:
-								_rx[ (int)m.Header.Source].RespCmd_Squelch( m);
+								_rx[ m.Header.Source].RespCmd_Squelch( m);
 								OnDataChanged( m);
 								break;
 							case WBMsg.CMD.SIGNAL_INVERT:
-								_rx[ (int)m.Header.Source].RespCmd_SigInversion( m);
+								_rx[ m.Header.Source].RespCmd_SigInversion( m);
 								OnDataChanged( m);
 								break;
 
@@ -2061,19 +2061,19 @@ namespace Norberio.Devices.MCR42 {
 											Int32 xTalFreq   = BitConverter.ToInt32 ( m.Payload, 5);
 											Int16 divider    = BitConverter.ToInt16 ( m.Payload, 9);
 
-											_rx[ (int)m.Header.Source].RfMem.PllSetup = new PllSetup( minFreq, maxFreq, xTalFreq, divider);
+											_rx[ m.Header.Source].RfMem.PllSetup = new PllSetup( minFreq, maxFreq, xTalFreq, divider);
 
 											// Send message of new memory
-											OnRfMemRead( (int)m.Header.Source, RfMem.MemType.PLL);
+											OnRfMemRead( m.Header.Source, RfMem.MemType.PLL);
 											break;
 
 										// READ_GAIN
 										case (byte)RfMem.MemType.GAIN:
 											if ( m.PayloadSize == 3) {
-												_rx[ (int)m.Header.Source].RfMem.Gain = new Gain( m.Payload[ 1], m.Payload[ 2]);
+												_rx[ m.Header.Source].RfMem.Gain = new Gain( m.Payload[ 1], m.Payload[ 2]);
 
 												// Send message of new memory
-												OnRfMemRead( (int)m.Header.Source, RfMem.MemType.GAIN);
+												OnRfMemRead( m.Header.Source, RfMem.MemType.GAIN);
 											}
 											break;
 
@@ -2089,10 +2089,10 @@ namespace Norberio.Devices.MCR42 {
 												// The index comes from the device and is used
 												// without a range check. An out-of-range value
 												// throws, and the catch below discards the message.
-												_rx[ (int)m.Header.Source].RfMem.Rssi.DbuV[ index] = dbUv;
+												_rx[ m.Header.Source].RfMem.Rssi.DbuV[ index] = dbUv;
 
 												// Send message of new memory
-												OnRfMemRead( (int)m.Header.Source, RfMem.MemType.RSSI_DBUV, index);
+												OnRfMemRead( m.Header.Source, RfMem.MemType.RSSI_DBUV, index);
 											}
 											break;
 											
@@ -2102,11 +2102,11 @@ namespace Norberio.Devices.MCR42 {
 												int index = m.Payload[ 1];
 												byte rxAdc = m.Payload[ 2];
 												byte rxbAdc = m.Payload[ 3];
-												_rx[ (int)m.Header.Source].RfMem.Rssi.Adc[ index, 0] = rxAdc;
-												_rx[ (int)m.Header.Source].RfMem.Rssi.Adc[ index, 1] = rxbAdc;
+												_rx[ m.Header.Source].RfMem.Rssi.Adc[ index, 0] = rxAdc;
+												_rx[ m.Header.Source].RfMem.Rssi.Adc[ index, 1] = rxbAdc;
 
 												// Send message of new memory
-												OnRfMemRead( (int)m.Header.Source, RfMem.MemType.RSSI_ADC, index);
+												OnRfMemRead( m.Header.Source, RfMem.MemType.RSSI_ADC, index);
 											}
 											break;
 
@@ -2115,10 +2115,10 @@ namespace Norberio.Devices.MCR42 {
 											if ( m.PayloadSize == 4) {
 												int index = m.Payload[ 1];
 												Int16 freq = BitConverter.ToInt16( m.Payload, 2);
-												_rx[ (int)m.Header.Source].RfMem.Filter.Freq[ index] = freq;
+												_rx[ m.Header.Source].RfMem.Filter.Freq[ index] = freq;
 
 												// Send message of new memory
-												OnRfMemRead( (int)m.Header.Source, RfMem.MemType.RF_FILTER_FREQ, index);
+												OnRfMemRead( m.Header.Source, RfMem.MemType.RF_FILTER_FREQ, index);
 											}
 											break;
 
@@ -2126,13 +2126,13 @@ namespace Norberio.Devices.MCR42 {
 										case (byte)RfMem.MemType.RF_FLTER_DAC:
 											if ( m.PayloadSize == 6) {
 												int index = m.Payload[ 1];
-												_rx[ (int)m.Header.Source].RfMem.Filter.RfDac[ index].DacRxA[ 0] = m.Payload[ 2];
-												_rx[ (int)m.Header.Source].RfMem.Filter.RfDac[ index].DacRxA[ 1] = m.Payload[ 3];
-												_rx[ (int)m.Header.Source].RfMem.Filter.RfDac[ index].DacRxB[ 0] = m.Payload[ 4];
-												_rx[ (int)m.Header.Source].RfMem.Filter.RfDac[ index].DacRxB[ 1] = m.Payload[ 5];
+												_rx[ m.Header.Source].RfMem.Filter.RfDac[ index].DacRxA[ 0] = m.Payload[ 2];
+												_rx[ m.Header.Source].RfMem.Filter.RfDac[ index].DacRxA[ 1] = m.Payload[ 3];
+												_rx[ m.Header.Source].RfMem.Filter.RfDac[ index].DacRxB[ 0] = m.Payload[ 4];
+												_rx[ m.Header.Source].RfMem.Filter.RfDac[ index].DacRxB[ 1] = m.Payload[ 5];
 
 												// Send message of new memory
-												OnRfMemRead( (int)m.Header.Source, RfMem.MemType.RF_FLTER_DAC, index);
+												OnRfMemRead( m.Header.Source, RfMem.MemType.RF_FLTER_DAC, index);
 											}
 											break;
 
@@ -2147,9 +2147,9 @@ namespace Norberio.Devices.MCR42 {
 												byte rssiB = m.Payload[ 2];
 												// The event fires only when either ADC value differs
 												// from the stored one.
-												if ( rssiA != _rx[ (int)m.Header.Source].AdcRssiA || rssiB != _rx[ (int)m.Header.Source].AdcRssiB) {
-													_rx[ (int)m.Header.Source].AdcRssiA = rssiA;
-													_rx[ (int)m.Header.Source].AdcRssiB = rssiB;
+												if ( rssiA != _rx[ m.Header.Source].AdcRssiA || rssiB != _rx[ m.Header.Source].AdcRssiB) {
+													_rx[ m.Header.Source].AdcRssiA = rssiA;
+													_rx[ m.Header.Source].AdcRssiB = rssiB;
 													OnRssiAdcChanged( (RxAd)m.Header.Source);
 												}
 											}
@@ -2217,7 +2217,7 @@ namespace Norberio.Devices.MCR42 {
 										case (byte)WBMsg.DebugSubCommand.Diversity:
 											if ( m.PayloadSize == 3) {
 												_autoDiversity = Convert.ToBoolean( m.Payload[ 1]);
-												_rx[ (int)m.Header.Source].SetDiversityFromPayload( m.Payload, 2);
+												_rx[ m.Header.Source].SetDiversityFromPayload( m.Payload, 2);
 
 												OnDataChanged( m);
 											}
