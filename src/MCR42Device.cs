@@ -720,9 +720,7 @@ namespace Norberio.Devices.MCR42 {
 							} else if ( freq > maxFreq) {
 								validFreq = false;
 							} else {
-								double temp = freq;
-								temp = Math.Round( temp, 0);
-								if ( temp % freqStep != 0) {
+								if ( Math.Round( freq, 0) % freqStep != 0) {
 									validFreq = false;
 								}
 							}
@@ -731,8 +729,7 @@ namespace Norberio.Devices.MCR42 {
 						if ( validFreq) { 
 							// Hz is converted to MHz rounded to 3 decimals, that is whole kHz,
 							// before encoding.
-							double rounded = Math.Round( freq / 1e6, 3);
-							SendCmd_WriteCh( gr, ch, chMem.Groups[ gr].Channels[ ch].Flags, rounded);
+							SendCmd_WriteCh( gr, ch, chMem.Groups[ gr].Channels[ ch].Flags, Math.Round( freq / 1e6, 3));
 							_nSentCmdCount++;
 						}
 					}
@@ -822,9 +819,6 @@ namespace Norberio.Devices.MCR42 {
 			/*
 			 * Now write memory
 			 */
-			string hideString;
-			string lockString;
-			
 			for ( gr=0; gr<WDevice._grCount; gr++) {
 				section = string.Format( "GROUP{0:D2}", gr);
 
@@ -840,11 +834,8 @@ namespace Norberio.Devices.MCR42 {
 					isRead = true;
 				}
 
-				hideString = ini.IniReadValue( section, "HIDDEN");
-				isHidden = ChMem.IsHidden( hideString);
-				
-				lockString = ini.IniReadValue( section, "LOCK");
-				isLocked = ChMem.IsHidden( lockString);
+				isHidden = ChMem.IsHidden( ini.IniReadValue( section, "HIDDEN"));
+				isLocked = ChMem.IsHidden( ini.IniReadValue( section, "LOCK"));
 				
 				if ( isRead) {
 					SendCmd_WriteGrHeader( gr, isLocked, isHidden, gname, "");
@@ -1036,8 +1027,7 @@ namespace Norberio.Devices.MCR42 {
 			data[ 2] = (byte)( flags & 0x03);
 
 			/* 1/4 KHz resolution */
-			decimal tempFreq = ((decimal)freq * 4000);
-			int ifreq = (int)tempFreq;
+			int ifreq = (int)( (decimal)freq * 4000);
 
 			// The frequency is sent as a 24-bit little-endian value, so the highest frequency that
 			// can be encoded is 0xFFFFFF units of 250 Hz, about 4194 MHz.
@@ -1280,8 +1270,7 @@ namespace Norberio.Devices.MCR42 {
 			byte[] data = new byte[ 3];
 
 			/* 1/4 KHz resolution */
-			decimal tempFreq = ((decimal)freq * 4000);
-			int ifreq = (int)tempFreq;
+			int ifreq = (int)( (decimal)freq * 4000);
 
 			data[ 0] = (byte)( ( ifreq & 0x0000FF));
 			data[ 1] = (byte)( ( ifreq & 0x00FF00) >> 8);
