@@ -513,7 +513,7 @@ namespace Norberio.Devices.MCR42 {
 		public void WriteChMemFromWDF( string fname) {
 			IniFile ini = new IniFile( fname);
 			string section, key, s, gname, gdescr;
-			double freq, maxFreq, minFreq, tmpFreq;
+			double freq, maxFreq, minFreq, freqMHz;
 			int ifreq;
 			int gr, ch, rx;
 			ChMem newChMem = new ChMem( WDevice._grCount, CH_COUNT);
@@ -573,18 +573,18 @@ namespace Norberio.Devices.MCR42 {
 						bool freqOk = true;
 
 						freq = Convert.ToDouble( s);
-						tmpFreq = freq / 1000.0;
-						if ( tmpFreq < minFreq) {
+						freqMHz = freq / 1000.0;
+						if ( freqMHz < minFreq) {
 							freqOk = false;
-							s  = string.Format( "Group = {0}, Ch = {1}, Freq = {2} MHz.\n", gr, ch, tmpFreq);
+							s  = string.Format( "Group = {0}, Ch = {1}, Freq = {2} MHz.\n", gr, ch, freqMHz);
 							s += string.Format( "    Frequency value is out of device frequency range [{0} - {1} MHz].", minFreq, maxFreq);
 							s += "\n";
 							s += "    Channel frequency will not be programmed.";
 							base.OnLogMessage( s, LogLevel.WARNING);
 						}
-						if ( tmpFreq > maxFreq) {
+						if ( freqMHz > maxFreq) {
 							freqOk = false;
-							s  = string.Format( "Group = {0}, Ch = {1}, Freq = {2} MHz.\n", gr, ch, tmpFreq);
+							s  = string.Format( "Group = {0}, Ch = {1}, Freq = {2} MHz.\n", gr, ch, freqMHz);
 							s += string.Format( "    Frequency value is out of device frequency range [{0} - {1} MHz].", minFreq, maxFreq);
 							s += "\n";
 							s += "    Channel frequency will not be programmed.";
@@ -744,7 +744,7 @@ namespace Norberio.Devices.MCR42 {
 		public void SaveChMemFromWDF( string fname) {
 			IniFile ini = new IniFile( fname);
 			string section, key, s, gname;
-			double freq, maxFreq, minFreq, tmpFreq;
+			double freq, maxFreq, minFreq, freqMHz;
 			double freqHz;
 			int gr, ch, rx;
 			bool isHidden;
@@ -779,9 +779,9 @@ namespace Norberio.Devices.MCR42 {
 					s = ini.IniReadValue( section, key);
 					if ( !string.IsNullOrEmpty( s)) {
 						freq = Convert.ToDouble( s);
-						tmpFreq = freq / 1000.0;
-						if ( tmpFreq < minFreq) {
-							s = string.Format( "GROUP = {0}, CH = {1}, Freq = {2} MHz.\n", gr, ch, tmpFreq);
+						freqMHz = freq / 1000.0;
+						if ( freqMHz < minFreq) {
+							s = string.Format( "GROUP = {0}, CH = {1}, Freq = {2} MHz.\n", gr, ch, freqMHz);
 							if ( _config.RxNum == 2) {
 								s += string.Format("Frequency value is less than min of RX1 and RX2 [{0} - {1} MHz] minimum frequency.",_rx[0].RxConfig.MinFreqMHz, _rx[1].RxConfig.MinFreqMHz);
 							} else {
@@ -790,8 +790,8 @@ namespace Norberio.Devices.MCR42 {
 							throw new Exception ( s);
 						}
 
-						if ( tmpFreq > maxFreq) {
-							s = string.Format( "GROUP = {0}, CH = {1}, Freq = {2} MHz.\n", gr, ch, tmpFreq);
+						if ( freqMHz > maxFreq) {
+							s = string.Format( "GROUP = {0}, CH = {1}, Freq = {2} MHz.\n", gr, ch, freqMHz);
 							if ( _config.RxNum == 2) {
 								s += string.Format("Frequency value is greater than max of RX1 and RX2 [{0} - {1} MHz] maximum frequency.",_rx[0].RxConfig.MaxFreqMHz, _rx[1].RxConfig.MaxFreqMHz);
 							} else {
@@ -847,11 +847,11 @@ namespace Norberio.Devices.MCR42 {
 
 					if ( !string.IsNullOrEmpty( s)) {
 						freq = Convert.ToDouble( s);
-						tmpFreq = freq / 1000.0;
+						freqMHz = freq / 1000.0;
 
 						// Channels are written with flags 3, meaning visible and unlocked,
 						// whatever the file holds.
-						SendCmd_WriteCh( gr, ch, 3, tmpFreq);
+						SendCmd_WriteCh( gr, ch, 3, freqMHz);
 					}
 				}
 			}
@@ -2089,9 +2089,9 @@ namespace Norberio.Devices.MCR42 {
 										case (byte)RfMem.MemType.RSSI_ADC:
 											if ( m.PayloadSize == 4) {
 												int index = m.Payload[ 1];
-												byte rxAdc = m.Payload[ 2];
+												byte rxaAdc = m.Payload[ 2];
 												byte rxbAdc = m.Payload[ 3];
-												_rx[ m.Header.Source].RfMem.Rssi.Adc[ index, 0] = rxAdc;
+												_rx[ m.Header.Source].RfMem.Rssi.Adc[ index, 0] = rxaAdc;
 												_rx[ m.Header.Source].RfMem.Rssi.Adc[ index, 1] = rxbAdc;
 
 												// Send message of new memory
