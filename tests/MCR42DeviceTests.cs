@@ -272,7 +272,7 @@ public class MCR42DeviceTests : IDisposable {
 		Assert.Throws<Exception>( () => _dev.WriteChMemFromWDF( _path));
 		Assert.Equal( 0, Run( () => {}));
 
-		WriteWdf( Sections( gr => gr == 7 ? string.Concat( Enumerable.Range( 0, 60).Select( ch => string.Format( "CH{0:D2}_HIDDEN=0\n", ch))) : "HIDDEN=0\n"));
+		WriteWdf( Sections( gr => gr == 7 ? string.Concat( Enumerable.Range( 0, MCR42Device.CH_COUNT).Select( ch => string.Format( "CH{0:D2}_HIDDEN=0\n", ch))) : "HIDDEN=0\n"));
 		Exception e = Assert.Throws<Exception>( () => _dev.WriteChMemFromWDF( _path));
 		Assert.Contains( "group 7", e.Message);
 		Assert.Equal( 0, Run( () => {}));
