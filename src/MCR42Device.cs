@@ -1711,7 +1711,7 @@ namespace Norberio.Devices.MCR42 {
 
 
 		public void RxMsg( object sender, MsgEventArgs e) {
-			WBMsg m = e.Message as WBMsg;
+			WBMsg m = e.Message;
 
 			try {
 
